@@ -1,0 +1,3 @@
+namespace BlackHatCity.Core;
+
+public sealed record HostStashDto(string Name, int SizeMb);
