@@ -1,6 +1,6 @@
 namespace BlackHatCity.Core;
 
-public enum ConflictMarkKind { Cracked, Spent, Refusal }
+public enum ConflictMarkKind { Cracked, Spent, Refusal, RoleQuarantined, StackQuarantined, LateStackReceipt, CardResult, PortfolioResult, SecurityBreak, Delay }
 
 /// <summary>D-06. Events the player can still perceive.</summary>
 public sealed record ConflictMark(ConflictMarkKind Kind, string NodeId, string NodeIp,

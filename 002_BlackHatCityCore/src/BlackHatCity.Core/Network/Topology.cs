@@ -1,7 +1,5 @@
 namespace BlackHatCity.Core;
 
-public enum EdgeKind { Lan, Route, Tunnel, Backdoor, Peer }
-
 public sealed record NetworkEdge(string From, string To, EdgeKind Kind, string Scope);
 
 public sealed record Endpoint(string NodeId, string Ip);

@@ -8,8 +8,6 @@ public enum CollectibleKind { Blueprint, Material, Module, Card, Cosmetic, Rack 
 
 public enum CommandFeedbackKind { Idle, Pending, Confirmed, Rejected }
 
-public enum ConflictMarkKind { Help, Isolate, Quarantine, Seize, Fallback, Retreat, Target, OwnSide }
-
 public enum ConsentMark { None, Current, Stale }
 
 public enum CosmeticCoverage { Applied, PreviewOnly, OpenExtension, LaterCut }
