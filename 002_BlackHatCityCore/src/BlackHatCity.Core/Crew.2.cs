@@ -52,5 +52,21 @@ namespace BlackHatCity.Core
         public required string Id { get; init; }     // "crew-1"
         public required string Name { get; init; }
         public HashSet<string> Members { get; } = new(StringComparer.Ordinal);  // Player + NPC IDs
+
+        public string OwnerId { get; set; } = "";
+        public Dictionary<string, CrewRole> Roles { get; } = new(StringComparer.Ordinal);
+        public Dictionary<string, CrewInvite> Invites { get; } = new(StringComparer.Ordinal);
+        public List<SharedNote> Board { get; } = new();
+        public int Treasury { get; set; }
+        private readonly Dictionary<string, string> _aliases = new(StringComparer.Ordinal);
+
+        public bool IsMember(string playerId) => Roles.ContainsKey(playerId);
+        public CrewRole RoleOf(string playerId) => Roles.GetValueOrDefault(playerId, CrewRole.Member);
+        /// <summary>Owner und Admins dürfen handeln (Kasse, Markt, Lizenzen) und Racks verwalten.</summary>
+        public bool CanTrade(string playerId) => IsMember(playerId) && RoleOf(playerId) >= CrewRole.Admin;
+        public bool CanManageServers(string playerId) => CanTrade(playerId);
+        public bool CanDeleteNote(string playerId, SharedNote note) => IsMember(playerId) && (note.AuthorId == playerId || CanTrade(playerId));
+        public void Remember(string playerId, string? alias) { if (!string.IsNullOrWhiteSpace(alias)) _aliases[playerId] = alias; }
+        public string AliasOf(string playerId) => _aliases.GetValueOrDefault(playerId, playerId);
     }
 }

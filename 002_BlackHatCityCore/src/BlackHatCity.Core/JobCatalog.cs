@@ -89,7 +89,7 @@ namespace BlackHatCity.Core
             foreach (var n in devs)
             {
                 var diff = Math.Clamp(n.Security, 4, 5);
-                var scope = bountyIdx % 2 == 0 ? JobScope.TeamOnly : JobScope.Open;   // every other one team-only
+                var scope = bountyIdx % 2 == 0 ? JobScope.TeamOnly : JobScope.Team;   // every other one team-only
                 var reward = (650 + diff * 350 + TargetValue(n)) * 3;   // triple reward
                 BountyPool.Add(new Job { Id = $"bounty-{bountyIdx}", Track = JobTrack.Red, Category = JobCategory.Bounty,
                     Scope = scope, Sender = BountyPatrons[bountyIdx % BountyPatrons.Length],

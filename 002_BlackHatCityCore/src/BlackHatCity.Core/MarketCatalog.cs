@@ -1,5 +1,7 @@
 namespace BlackHatCity.Core;
 
+public sealed record MarketVendor(string Id, string Name, string Category, string Site, string Flavor, double PriceFactor, IReadOnlyList<string> ItemIds);
+
 public sealed record MarketItem(string Id, string Name, MarketKind Kind, string Description, int BasePrice);
 
 public static class MarketCatalog

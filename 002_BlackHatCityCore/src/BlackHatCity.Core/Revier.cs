@@ -947,8 +947,8 @@ public sealed class Reviere
             var located = territory.Knowledge.Knows(viewer, id, KnowledgeLevel.Located);
             var implants = OnHost(territory, id).Where(i => i.VisibleTo(viewer)).ToArray();
             var used = RevierRules.Used(implants);
-            var dto = implants.Select(i => { var c = RevierRules.Cost(i); return new RevierImplantDto(role, i.Kind, i.ActorId == viewer, i.Veil, i.Sensor, i.Fallback, i.Harden, i.Quiet, i.Load, c.RamMb, c.CpuCycles, i.Isolated, RevierRules.BandOf(i), i.ExpiresAt > 0 ? (int)Math.Max(0, i.ExpiresAt - _state.World.Tick) : 0); }).ToArray();
-            rows.Add(new RevierHostDto(role, located ? node.Ip : null, used.RamMb, 10, 4, used.CpuCycles, 10, 4, dto));
+            var dto = implants.Select(i => { var c = RevierRules.Cost(i); return new RevierImplantDto(role, i.Kind, i.ActorId == viewer, i.Veil, i.Sensor, i.Fallback, i.Harden, i.Quiet, i.Load, c.Cpu, c.Bw, i.Isolated, RevierRules.BandOf(i), i.ExpiresAt > 0 ? (int)Math.Max(0, i.ExpiresAt - _state.World.Tick) : 0); }).ToArray();
+            rows.Add(new RevierHostDto(role, located ? node.Ip : null, used.Cpu, 10, 4, used.Bw, 10, 4, dto));
         }
         foreach (var ex in territory.Exposed)
         {

@@ -21,6 +21,10 @@ public sealed class HackProcess
     public string? FileName { get; init; }
     public int AnchorNode { get; init; }
     public double Effect { get; init; } = 1.0;
+    /// <summary>Rack, auf das der Prozess ausgelagert ist, mit der dort gebuchten Last.</summary>
+    public string? HostedOn { get; init; }
+    public int HostCpu { get; init; }
+    public int HostRam { get; init; }
 
     public double Progress => TotalMb <= 0 ? 1.0 : Math.Clamp(DoneMb / TotalMb, 0.0, 1.0);
     public bool IsDone => DoneMb >= TotalMb;

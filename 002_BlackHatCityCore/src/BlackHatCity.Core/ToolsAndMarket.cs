@@ -40,7 +40,7 @@ public static class BlackMarket
         var upgrade = Upgrades.FirstOrDefault(u => u.Id.Equals(upgradeId, StringComparison.OrdinalIgnoreCase));
         if (upgrade is null) { message = "Upgrade nicht verfügbar."; return false; }
         if (player.Money < upgrade.Cost) { message = "Nicht genug Credits."; return false; }
-        player.Money -= upgrade.Cost;
+        player.Money -= (int)upgrade.Cost;
         upgrade.Apply(player.Laptop);
         message = $"Installiert: {upgrade.Name}.";
         return true;

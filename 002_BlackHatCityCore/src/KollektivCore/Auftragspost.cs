@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BlackHatCity.Persistence;
-using BlackHatCity.Scenario;
-using BlackHatCity.Simulation;
 
 namespace BlackHatCity.Core;
 

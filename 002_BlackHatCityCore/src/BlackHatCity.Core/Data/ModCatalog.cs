@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace BlackHatCity.Core;
 
-public enum ModType { Asset, Tool }
+public enum ModType { Asset, Tool, Content }
 
 public static class ModCatalog
 {

@@ -183,7 +183,7 @@ public static class EntryGuide
         if (exact is not null && Level(exact) >= KnowledgeLevel.Examined) return true;
         return nodes.Any(n =>
             n.Layer == "Operation" && n.Source.Contains("scan", System.StringComparison.OrdinalIgnoreCase) &&
-            Level(n) >= KnowledgeLevel.Seen);
+            Level(n) >= KnowledgeLevel.Located);
     }
     static bool HasAccess(GameStateDto state, AlphaOperationDto op, PlayerViewDto me)
     {
@@ -204,7 +204,7 @@ public static class EntryGuide
             System.Enum.IsDefined(parsed)) return parsed;
         if (node.Access) return KnowledgeLevel.Accessible;
         if (node.Discovered) return KnowledgeLevel.Examined;
-        return node.Ip.Length > 0 ? KnowledgeLevel.Reachable : KnowledgeLevel.Unknown;
+        return node.Ip.Length > 0 ? KnowledgeLevel.Located : KnowledgeLevel.Hint;
     }
 }
 

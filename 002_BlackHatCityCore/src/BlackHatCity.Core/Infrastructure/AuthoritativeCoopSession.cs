@@ -36,6 +36,7 @@ public sealed class AuthoritativeCoopSession
             RescaleMission();
         }
         _players[presence.PlayerId]=presence with{Connected=true,Trace=player.Trace};
+        _engine.Attach(player);
         _state.Board.UpdatePosition(player.Id,player.LocationId,1,_state.World.Tick);
         _state.Revision++;snapshot=CreateSnapshot();error=null;return true;
     }
@@ -63,6 +64,7 @@ public sealed class AuthoritativeCoopSession
     {
         if(!_players.TryGetValue(playerId,out PlayerPresence presence))return;
         _players[playerId]=presence with{Connected=false};
+        _engine.Drop(playerId);
         if(_state.Players.TryGetValue(playerId,out Player? player)){player.Connection.Drop();player.TraceFrozen=true;}
         if(playerId==HostPlayerId){PlayerPresence? replacement=_players.Values.Where(entry=>entry.Connected).OrderBy(entry=>entry.PeerId).FirstOrDefault();if(replacement!=null){HostPlayerId=replacement.PlayerId;_state.PrimaryPlayerId=replacement.PlayerId;}}
     }

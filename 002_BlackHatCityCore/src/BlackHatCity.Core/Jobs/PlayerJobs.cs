@@ -22,7 +22,7 @@ public sealed class PlayerJobs
 
     public Job? ActiveMatch(string ip, string? file, JobTrack track) =>
         Active.FirstOrDefault(j => j.Track == track && j.TargetIp == ip &&
-                                   (track == JobTrack.Job || (j.File != null && file != null &&
+                                   (track == JobTrack.Blue || (j.File != null && file != null &&
                                                               j.File.Equals(file, StringComparison.OrdinalIgnoreCase))));
 
     // ----- board offering -----

@@ -114,7 +114,7 @@ public sealed class MapLayout
                     : own != null && node.Id == own.Id ? MapRole.Home
                     : entry != null && node.Id == entry.Id ? MapRole.Entry
                     : objective != null && opLinks.Any(l => l.From == node.Id && l.To == objective.Id
-                        || l.To == node.Id && l.From == objective.Id) ? MapRole.Bridge
+                        || l.To == node.Id && l.From == objective.Id) ? MapRole.Hop
                     : MapRole.Side;
                 (column, row) = Place(node.Id, role, distance);
             }
@@ -185,10 +185,10 @@ public sealed class MapLayout
             && Enum.IsDefined(level)
             ? level
             : node.Access
-                ? KnowledgeLevel.Erreichbar
-                : node.Discovered ? KnowledgeLevel.Sichtbar
-                : node.Ip.Length > 0 ? KnowledgeLevel.Identifiziert
-                : KnowledgeLevel.Erraten;
+                ? KnowledgeLevel.Accessible
+                : node.Discovered ? KnowledgeLevel.Examined
+                : node.Ip.Length > 0 ? KnowledgeLevel.Located
+                : KnowledgeLevel.Hint;
 
     // "Zeridian / Helix Directorate" → "Zeridian": the short name a guide speaks.
     private static string Short(string name) => name.Split(" / ", StringSplitOptions.None)[0];
@@ -221,7 +221,7 @@ public sealed class MapLayout
         // What the player can SEE but has not proven reachable is said in words,
         // right here in the briefing.
         var unproven = projected
-            .Where(n => n.Layer == "Operation" && n.Level >= KnowledgeLevel.Sichtbar
+            .Where(n => n.Layer == "Operation" && n.Level >= KnowledgeLevel.Examined
                         && n.Role == MapRole.Side && objective != null
                         && !MapExploration.Linked(n.Id, objective.Id, opLinks)
                         && n.Id != entry?.Id && n.Id != objective.Id)

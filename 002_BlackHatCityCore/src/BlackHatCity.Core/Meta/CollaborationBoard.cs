@@ -32,6 +32,14 @@ public sealed class CollaborationBoard
 
     public void RemovePosition(string playerId) => _positions.Remove(playerId);
 
+    /// <summary>Übernimmt gespeicherte Notizen und Pings (ersetzt den bisherigen Stand).</summary>
+    public void Import(IEnumerable<SharedNote> notes, IEnumerable<MapPing> pings)
+    {
+        _notes.Clear(); _pings.Clear();
+        foreach (var note in notes) _notes[note.Id] = note;
+        foreach (var ping in pings) _pings[ping.Id] = ping;
+    }
+
     public void Expire(long tick)
     {
         foreach (var id in _pings.Values.Where(ping => ping.CreatedAtTick + ping.TtlTicks <= tick).Select(ping => ping.Id).ToArray())

@@ -1,10 +1,10 @@
 namespace BlackHatCity.Core;
 
-public enum Faction { Scene, Company, State, Syndicate, Activists }
-public enum ObjectiveKind { Download, Delete, Sniff, Inject, Scan, Travel, Decide, Upload, Repair, Stealth, Obfuscate }
+public enum Faction { Scene, Company, State, Syndicate, Activists, IndependentOperators, CreativeMinds }
+public enum ObjectiveKind { Download, Delete, Sniff, Inject, Scan, Travel, Decide, Upload, Repair, Stealth, Obfuscate, Plant }
 public enum FileKind { Data, Tool, Log, Virus, Blueprint, Evidence }
 public enum MarketKind { Cpu, Ram, Storage, Battery, Bandwidth, QuickConnect, ToolTunnel, ToolSniff, ToolGhost, ToolRelay, ToolTraceDetector, SoftIpLookup, SoftDownloader, SoftDeleter, SoftLogDeleter, SoftLogDeleterUpgrade, SoftPasswordBreaker, SoftMonitorBypass, SoftTrojan, SoftWorm, SoftVirus, SoftKeySniffer, SoftLogModifier, SoftLogUnDeleter, SoftFirewallDisable, SoftFirewallBypass, Blueprint, GearLockpick, GearDecoder, GearCameraLoop, GearBribe, GearBioSpoof }
-public enum ProcessKind { Download, Upload, Decrypt, PasswordBreak, MonitorBypass, FirewallBypass }
+public enum ProcessKind { Download, Upload, Decrypt, PasswordBreak, MonitorBypass, FirewallBypass, RiskLoad }
 public enum NodeKind { Server, Router, Firewall, Workstation, Proxy, Database, Vault, Console }
 public enum SecurityClass { Lock, Keypad, Camera, Guard, Biometric }
 public enum GearKind { Lockpick, Decoder, CameraLoop, Bribe, BioSpoof }

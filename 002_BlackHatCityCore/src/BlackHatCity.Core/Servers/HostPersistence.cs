@@ -60,7 +60,7 @@ public static class HostPersistence
                 Id = e.Id,
                 OwnerKind = Enum.TryParse(e.OwnerKind, ignoreCase: true, out HostOwnerKind ok) ? ok : HostOwnerKind.Npc,
                 OwnerId = e.OwnerId,
-                Profile = Enum.TryParse(e.Profile, ignoreCase: true, out HostProfile hp) ? hp : HostProfile.Cheap,
+                Profile = Enum.TryParse(e.Profile, ignoreCase: true, out HostProfile hp) ? hp : HostProfile.Relay,
                 Model = HostCatalog.NormalizeModel(e.Model),
                 Tier = Math.Clamp(e.Tier <= 0 ? 1 : e.Tier, 1, 2),
                 CreatedAtTick = Math.Max(0, e.CreatedAtTick),
@@ -72,7 +72,7 @@ public static class HostPersistence
             {
                 if (string.IsNullOrWhiteSpace(f.Name) || f.SizeMb <= 0) continue;
                 h.Stash.Add(new SimFile(f.Name, f.SizeMb,
-                    Enum.TryParse(f.Kind, out FileKind fk) ? fk : FileKind.Junk,
+                    Enum.TryParse(f.Kind, out FileKind fk) ? fk : FileKind.Data,
                     f.Encrypted, f.Value, f.Content, null));
             }
             state.Servers[h.Id] = h;

@@ -398,7 +398,7 @@ public sealed class UsedExchange(GameState state)
         {
             if (!int.TryParse(t.ElementAtOrDefault(3), out int amt) || amt <= 0) return Fail("markt kasse auszahlen [Betrag]");
             var debit = CrewTreasury.Debit(_state, crew, player, amt);
-            if (!debit.Ok) return Fail(debit.Message);
+            if (!debit.ok) return Fail(debit.message);
             player.Money += amt;
             player.Bank.Record("Von", "Crew-Kasse", player.AccountNumber.ToString(), amt, _state.World.Tick);
             Emit?.Invoke("markt_kasse", player, [("action", "withdraw"), ("amount", amt), ("kasse", CrewTreasury.Balance(_state, crew.Id))]);

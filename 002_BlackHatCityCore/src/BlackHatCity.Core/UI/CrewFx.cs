@@ -67,7 +67,7 @@ public static class CrewFx
             : $"{reward} CR je Teilnehmer nach sauberer Abgabe.";
 
     public static CrewPresence Presence(bool rosterOnline, bool disconnected)
-        => disconnected ? CrewPresence.Off : rosterOnline ? CrewPresence.Online : CrewPresence.Reconnect;
+        => disconnected ? CrewPresence.Offline : rosterOnline ? CrewPresence.Online : CrewPresence.Reconnect;
 
     public static string PresenceLabel(CrewPresence presence) => presence switch
     {

@@ -28,11 +28,11 @@ public enum GuideStep { PickJob, Investigate, Access, Transfer, Danger, Retreat,
 
 public enum HolderKind { Player, Crew }
 
-public enum HostOwnerKind { Player, Crew }
+public enum HostOwnerKind { Player, Crew, Npc }
 
 public enum HostProfile { Relay, Compute, Dropzone }
 
-public enum KnowledgeLevel { Hint = 1, Located = 2, Examined = 3, Accessible = 4 }
+public enum KnowledgeLevel { None = 0, Hint = 1, Located = 2, Examined = 3, Accessible = 4 }
 
 public enum KnowledgeScope { Participant, Operation, World }
 
@@ -52,7 +52,7 @@ public enum ProjectStage { Absent, Started, Building, Complete }
 
 public enum ReconnectOutcome { Connected, BudgetExhausted, Shutdown }
 
-public enum RevierIncidentPhase { Active, Retreat, Resolve }
+public enum RevierIncidentPhase { Active, Retreat, Resolve, Cooldown }
 
 public enum RevierPhase { Quiet, Open, Protected }
 
@@ -74,4 +74,4 @@ public enum StageAction { Idle, Scan, Access, Link, Decrypt, Transfer, Logs, Dis
 
 public enum StageInterrupt { None, RouteBroken, LinkLost, ProcessStopped, Isolated }
 
-public enum StageKind { Unknown, Workstation, Gateway, Archive, FileServer }
+public enum StageKind { Unknown, Workstation, Gateway, Archive, FileServer, CryptoVault }

@@ -67,7 +67,7 @@ public sealed class CueLedger
         {
             if (node.Id.Length == 0) continue;
             var knowledge = Level(node);
-            if (knowledge is KnowledgeLevel.Located or KnowledgeLevel.Verified)
+            if (knowledge is KnowledgeLevel.Located or KnowledgeLevel.Examined)
                 result.Add(new($"insight|{node.Id}|{(int)knowledge}", CueKind.Insight, CueCopy.Caption(CueKind.Insight)));
             if (node.Access) result.Add(new("access|" + node.Id, CueKind.Access, CueCopy.Caption(CueKind.Access)));
         }
@@ -94,6 +94,6 @@ public sealed class CueLedger
     private static KnowledgeLevel Level(NodeDto node)
     {
         if (Enum.TryParse<KnowledgeLevel>(node.Knowledge, out var parsed) && Enum.IsDefined(parsed)) return parsed;
-        return node.Access ? KnowledgeLevel.Accessible : node.Discovered ? KnowledgeLevel.Examined : node.Ip.Length > 0 ? KnowledgeLevel.Located : KnowledgeLevel.Known;
+        return node.Access ? KnowledgeLevel.Accessible : node.Discovered ? KnowledgeLevel.Examined : node.Ip.Length > 0 ? KnowledgeLevel.Located : KnowledgeLevel.Hint;
     }
 }

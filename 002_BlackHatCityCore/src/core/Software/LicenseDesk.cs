@@ -1,4 +1,3 @@
-using BlackHatCity.Core.Alpha;
 
 namespace BlackHatCity.Core;
 

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using BlackHatCity.Core.LangBackend;
-using BlackHatCity.Core.Trade;
 
 namespace BlackHatCity.Core;
 

@@ -58,7 +58,7 @@ public static class ReconnectLoop
                 await connect(attemptScope.Token);
                 if (shutdown.IsCancellationRequested) return ReconnectOutcome.Shutdown;
                 // An attempt that finishes past the budget still counts as exhausted.
-                return clock.Elapsed > budget ? ReconnectOutcome.BudgetExhausted : ReconnectOutcome.Restored;
+                return clock.Elapsed > budget ? ReconnectOutcome.BudgetExhausted : ReconnectOutcome.Connected;
             }
             catch (Exception) when (shutdown.IsCancellationRequested)
             { return ReconnectOutcome.Shutdown; }

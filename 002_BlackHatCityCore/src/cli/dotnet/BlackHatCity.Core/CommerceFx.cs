@@ -171,7 +171,7 @@ public static partial class CommerceFx
 
     public static ConsentMark Mark(int seenVersion, int offerVersion, bool confirmedNow) =>
         confirmedNow || (seenVersion > 0 && seenVersion == offerVersion) ? ConsentMark.Current
-        : seenVersion > 0 && seenVersion != offerVersion ? ConsentMark.Stale : ConsentMark.Unknown;
+        : seenVersion > 0 && seenVersion != offerVersion ? ConsentMark.Stale : ConsentMark.None;
 
     public static string ConsentLabel(ConsentMark mark, int seenVersion, int offerVersion) => mark switch
     {

@@ -55,7 +55,7 @@ namespace BlackHatCity.Core
                     Id = row.Id, PackageId = row.PackageId, Model = model, AuthorId = row.AuthorId ?? "",
                     AuthorLabel = row.AuthorLabel ?? "", PublisherId = row.PublisherId ?? "",
                     PublisherLabel = row.PublisherLabel ?? "", Version = row.Version <= 0 ? 1 : row.Version,
-                    Audit = Enum.TryParse<AuditStatus>(row.Audit, true, out var audit) ? audit : AuditStatus.None,
+                    Audit = Enum.TryParse<AuditStatus>(row.Audit, true, out var audit) ? audit : AuditStatus.Unchecked,
                     HolderKind = Enum.TryParse<HolderKind>(row.HolderKind, true, out var kind) ? kind : HolderKind.Player,
                     HolderId = row.HolderId ?? "", Status = Enum.TryParse<LicenseStatus>(row.Status, true, out var status) ? status : LicenseStatus.Revoked,
                     Transferable = row.Transferable, Sellable = row.Sellable, Copyable = row.Copyable,

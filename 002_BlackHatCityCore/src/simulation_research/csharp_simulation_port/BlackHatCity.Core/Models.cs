@@ -9,6 +9,7 @@ public sealed class BankAccount
     public List<BankTransaction> Transactions { get; } = new();
     public void Record(string direction,string contact,string accountNo,int amount,long tick)=>Transactions.Add(new(direction,contact,accountNo,amount,tick));
 }
+public sealed record BankTransaction(string Direction, string Contact, string AccountNo, int Amount, long Tick);
 public static class LaptopPerformance
 {
     // More CPU speeds up command/app staging. Each GB of RAM above 4 GB shaves a little off the load time, down to a fixed minimum.
