@@ -203,7 +203,7 @@ public static class CrewTreasury
 
     public static string Serialize(GameState state)
     {
-        var entries = Array.Empty<SavedKasse>();
+        var entries = state.Crews.Values.Select(crew => new SavedKasse(crew.Id, crew.Treasury)).ToArray();
         return JsonSerializer.Serialize(new KasseSave(CurrentVersion, entries), Json);
     }
 
@@ -222,7 +222,7 @@ public static class CrewTreasury
     }
 }
 
-/// <summary>Der Version-1-Satz der Crew-Kasse; Serialize schreibt derzeit keine Einträge.</summary>
+/// <summary>Der Version-1-Satz der Crew-Kasse: je Crew ihr Stand.</summary>
 public sealed record KasseSave(int Version, IReadOnlyList<SavedKasse> Crews);
 
 public sealed record SavedKasse(string CrewId, int Balance);

@@ -50,6 +50,7 @@ public sealed partial class GameEngine
             "rival" or "pvp" => Alpha.Rival.Execute(player, tokens),
             "site" => PublicSites.Execute(State, player, tokens),
             "rack" => Rack(player, tokens),
+            "crew" => Crew(player, tokens),
             "rig" => Rig(player, tokens),
             "op" when sub == "upgrade" => Reply(tokens.ElementAtOrDefault(2)?.ToLowerInvariant() == "relay"
                 ? Alpha.Yard.Buy(player, "standard")

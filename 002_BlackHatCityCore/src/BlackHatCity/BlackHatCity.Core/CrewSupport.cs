@@ -15,8 +15,8 @@ public static class CrewSupport
                 && helper.CrewId is { } crewId
                 && crewId == target.CrewId
                 && state.Crews.TryGetValue(crewId, out var crew)
-                && crew.Members.Contains(helper.Id)
-                && crew.Members.Contains(target.Id);
+                && crew.IsMember(helper.Id)
+                && crew.IsMember(target.Id);
     }
 
     /// <summary>Bestes (kleinste) BYPASS-Slowdown eines Mitglieds am angegebenen Knoten.</summary>
