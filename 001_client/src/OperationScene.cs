@@ -65,7 +65,7 @@ public partial class OperationScene : Control
     public void NoteConfirmed(string command)
     {
         var action = OperationFx.ActionFromVerb(command);
-        if (action == StageAction.None) return;
+        if (action == StageAction.Idle) return;
         _pulse = action;
         _pulseAge = 0f;
         _pendingVerb = command;
@@ -131,13 +131,13 @@ public partial class OperationScene : Control
 
         var hops = view?.Hops ?? Array.Empty<StageHop>();
         var points = PlaceHops(origin, remote, hops.Count);
-        var scrambled = view?.Interrupt is StageInterrupt.LostRoute or StageInterrupt.LostLink or StageInterrupt.Isolated;
+        var scrambled = view?.Interrupt is StageInterrupt.RouteBroken or StageInterrupt.LinkLost or StageInterrupt.Isolated;
         for (int i = 1; i < points.Length; i++)
         {
             var a = points[i - 1];
             var b = points[i];
             if (scrambled) DrawDashedLine(a, b, new Color(danger, 0.7f), 2f, 7f);
-            else DrawLine(a, b, new Color(cyan, view?.Action == StageAction.Connect || view?.Particles == true ? 0.7f : RingAlpha), 2f);
+            else DrawLine(a, b, new Color(cyan, view?.Action == StageAction.Link || view?.Particles == true ? 0.7f : RingAlpha), 2f);
         }
 
         for (int i = 0; i < hops.Count; i++)
@@ -214,7 +214,7 @@ public partial class OperationScene : Control
             if (mk.Kind != CrewMarkKind.Target)
             {
                 var dest = new Rect2(pos.X - 12, pos.Y - 36, 24, 24);
-                if (!ArtStore.Draw(this, ArtCatalog.Portrait(ArtCatalog.PortraitRole.Ally), dest))
+                if (!ArtStore.Draw(this, ArtCatalog.Portrait(ArtCatalog.PortraitRole.Crew), dest))
                     DrawCircle(pos + new Vector2(0, -24), 6, color);
             }
             else DrawCircle(pos + new Vector2(0, -18), 5, color);
@@ -248,7 +248,7 @@ public partial class OperationScene : Control
                                         new Vector2(origin.X + 46, origin.Y + 26), new Vector2(origin.X - 46, origin.Y + 26) },
                                new Color("294757"));
         }
-        if (view != null && view.Action != StageAction.None)
+        if (view != null && view.Action != StageAction.Idle)
             DrawRect(dest.Grow(2), new Color("ffd478"), filled: false, width: 1.5f); // Aktion am eigenen Rig
         LabelAt(new Vector2(origin.X - HopPx, origin.Y + SpritePx / 2 + 8), "EIGENES RIG", "e8eef4", 11);
     }
@@ -469,7 +469,7 @@ public partial class OperationScene : Control
             else pos = points.Length > 1 ? points[^1] : new Vector2(Size.X * 0.7f, Size.Y * 0.45f);
 
             var dest = new Rect2(pos.X - SpritePx / 4, pos.Y - SpritePx / 4 - 24, SpritePx / 2, SpritePx / 2);
-            if (!ArtStore.Draw(this, ArtCatalog.Portrait(ArtCatalog.PortraitRole.Trace), dest))
+            if (!ArtStore.Draw(this, ArtCatalog.Portrait(ArtCatalog.PortraitRole.Tracer), dest))
                 DrawCircle(pos, 10, danger);
             var label = view.Trace.ShowNode ? "TRACE" : "ORTUNG";
             LabelAt(pos + new Vector2(28, -8), label, danger.ToHtml(false), 10);
@@ -487,7 +487,7 @@ public partial class OperationScene : Control
 
     private void DrawPulse(Vector2 origin, Vector2 remote, Color cyan, Color chance, Color danger)
     {
-        if (_pulseAge > 1.4f || _pulse == StageAction.None) return;
+        if (_pulseAge > 1.4f || _pulse == StageAction.Idle) return;
         var t = _accessibility.ReducedMotion ? 1f : Math.Clamp(_pulseAge / 1.2f, 0f, 1f);
         var mid = (origin + remote) * 0.5f;
         switch (_pulse)
@@ -496,21 +496,21 @@ public partial class OperationScene : Control
                 DrawArc(remote, 18 + t * 24, 0, Mathf.Tau, 32, new Color(chance, 1f - t), 2f);
                 LabelAt(remote + new Vector2(-24, -48), "SCAN", chance.ToHtml(false), 11);
                 break;
-            case StageAction.Exploit:
+            case StageAction.Access:
                 DrawRect(new Rect2(remote.X - HopPx, remote.Y - HopPx, HopPx * 2, HopPx * 2), new Color(cyan, 0.12f * (1 - t)));
                 LabelAt(remote + new Vector2(-28, -48), "ZUGANG", cyan.ToHtml(false), 11);
                 break;
-            case StageAction.Connect:
+            case StageAction.Link:
                 DrawLine(origin, remote, new Color(cyan, 0.8f * (1 - t)), 4f);
                 LabelAt(mid + new Vector2(-40, -18), "VERBUNDEN", cyan.ToHtml(false), 11);
                 break;
-            case StageAction.Crack:
+            case StageAction.Decrypt:
                 LabelAt(remote + new Vector2(-50, -48), "ENTSCHLÜSSELUNG", chance.ToHtml(false), 11);
                 break;
-            case StageAction.Download:
+            case StageAction.Transfer:
                 LabelAt(mid + new Vector2(-50, -18), "TRANSFER AKTIV", cyan.ToHtml(false), 11);
                 break;
-            case StageAction.Wipe:
+            case StageAction.Logs:
                 DrawRect(new Rect2(remote.X - 36, remote.Y - 20, 72 * (1 - t), 8), chance);
                 LabelAt(remote + new Vector2(-20, -48), "LOGS", chance.ToHtml(false), 11);
                 break;
@@ -527,8 +527,8 @@ public partial class OperationScene : Control
         var label = view.Interrupt switch
         {
             StageInterrupt.Isolated => "ZIEL ISOLIERT",
-            StageInterrupt.LostLink => "VERBINDUNG VERLOREN",
-            StageInterrupt.LostRoute => "ROUTE UNTERBROCHEN",
+            StageInterrupt.LinkLost => "VERBINDUNG VERLOREN",
+            StageInterrupt.RouteBroken => "ROUTE UNTERBROCHEN",
             StageInterrupt.ProcessStopped => "PROZESS GESTOPPT",
             _ => "",
         };
@@ -536,7 +536,7 @@ public partial class OperationScene : Control
         var color = view.Interrupt == StageInterrupt.ProcessStopped ? chance : danger;
 
         // Abbruch-Marker auf der betroffenen Strecke (Form + Farbe + Text).
-        if ((view.Interrupt is StageInterrupt.LostRoute or StageInterrupt.LostLink or StageInterrupt.Isolated) && points.Length >= 2)
+        if ((view.Interrupt is StageInterrupt.RouteBroken or StageInterrupt.LinkLost or StageInterrupt.Isolated) && points.Length >= 2)
         {
             var mid = points.Length / 2;
             var a = points[Math.Max(0, mid - 1)];
@@ -577,23 +577,23 @@ public partial class OperationScene : Control
         switch (view.Interrupt)
         {
             case StageInterrupt.Isolated:
-            case StageInterrupt.LostRoute:
-            case StageInterrupt.LostLink:
+            case StageInterrupt.RouteBroken:
+            case StageInterrupt.LinkLost:
                 return danger.ToHtml(false);
             default:
-                if (view.Particles || view.Action == StageAction.Download) return cyan.ToHtml(false);
-                return view.Action == StageAction.Exploit ? chance.ToHtml(false) : "e8eef4";
+                if (view.Particles || view.Action == StageAction.Transfer) return cyan.ToHtml(false);
+                return view.Action == StageAction.Access ? chance.ToHtml(false) : "e8eef4";
         }
     }
 
     private static string? VerbOf(StageAction action) => action switch
     {
         StageAction.Scan => "scan",
-        StageAction.Exploit => "exploit",
-        StageAction.Connect => "connect",
-        StageAction.Crack => "crack",
-        StageAction.Download => "download",
-        StageAction.Wipe => "wipe",
+        StageAction.Access => "exploit",
+        StageAction.Link => "connect",
+        StageAction.Decrypt => "crack",
+        StageAction.Transfer => "download",
+        StageAction.Logs => "wipe",
         StageAction.Disconnect => "disconnect",
         _ => null,
     };

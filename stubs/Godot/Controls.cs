@@ -83,6 +83,8 @@ public partial class Control : CanvasItem
 
     public virtual void _GuiInput(InputEvent @event) { }
 
+    public virtual Variant _GetDragData(Vector2 atPosition) => default;
+
     public virtual bool _CanDropData(Vector2 atPosition, Variant data) => false;
 
     public virtual void _DropData(Vector2 atPosition, Variant data) { }

@@ -369,6 +369,10 @@ public partial class CanvasItem : Node
         return true;
     }
 
+    public enum TextureFilterEnum : long { ParentNode, Nearest, Linear, NearestWithMipmaps, LinearWithMipmaps, NearestWithMipmapsAnisotropic, LinearWithMipmapsAnisotropic, Max }
+
+    public TextureFilterEnum TextureFilter { get; set; }
+
     public virtual void _Draw() { }
 
     public void QueueRedraw() => RedrawQueued = true;

@@ -187,6 +187,16 @@ namespace BlackHatCity.Client
             }
         }
 
+        /// <summary>One layer mark on the region art: a badge with the class initial, in the layer's state colour.</summary>
+        public static void DrawMark(CanvasItem item, Rect2 rect, string cls, bool defeated, AccessibilitySettings? settings)
+        {
+            var wash = new Color(defeated ? "3f8f7f" : "ff5a6a");
+            item.DrawRect(rect, new Color(defeated ? "12332a" : "241016"));
+            item.DrawRect(rect, wash, false, settings?.HighContrast == true ? 2f : 1f);
+            item.DrawString(ThemeDB.FallbackFont, rect.Position + new Vector2(0, rect.Size.Y * 0.7f), cls.Length > 0 ? cls[..1] : "?",
+                HorizontalAlignment.Center, rect.Size.X, (int)(rect.Size.Y * 0.55f), wash);
+        }
+
         // Per-building art style. The placeholder shapes read differently at a glance but stay dark
         // and cheap: width factor stretches the body, height factor stretches how tall it looks,
         // window colors set the light, antenna only on buildings that have one.

@@ -12,11 +12,11 @@ public partial class MapLegend : HFlowContainer
         SizeFlagsVertical = SizeFlags.ShrinkCenter;
         CustomMinimumSize = new Vector2(0, 22);
 
-        AddChild(Chip(settings, VisualIcon.NodePc, "Rechner / PC"));
-        AddChild(Chip(settings, VisualIcon.NodeDatabase, "Server"));
-        AddChild(Chip(settings, VisualIcon.NodeRouter, "Relay"));
-        AddChild(Chip(settings, VisualIcon.NodeSecurity, "Sicherheit"));
-        AddChild(Chip(settings, VisualIcon.NodePublic, "Öffentlicher Dienst"));
+        AddChild(Chip(settings, VisualIcon.Computer, "Rechner / PC"));
+        AddChild(Chip(settings, VisualIcon.Server, "Server"));
+        AddChild(Chip(settings, VisualIcon.Relay, "Relay"));
+        AddChild(Chip(settings, VisualIcon.Security, "Sicherheit"));
+        AddChild(Chip(settings, VisualIcon.Browser, "Öffentlicher Dienst"));
         AddChild(Chip(settings, VisualIcon.Link, "Netznachbar / Relay-Hop / Uplink"));
         AddChild(Chip(settings, VisualIcon.Selected, "Auswahl · Ziel · Zugriff"));
         var offered = new StatusMark("ANGEBOT", 16);

@@ -129,7 +129,7 @@ public sealed partial class AlphaPanel : VBoxContainer
             {
                 var portrait = new HBoxContainer();
                 portrait.AddThemeConstantOverride("separation", 8);
-                portrait.AddChild(new PortraitSprite(ArtCatalog.PortraitRole.Support, 64));
+                portrait.AddChild(new PortraitSprite(ArtCatalog.PortraitRole.Crew, 64));
                 portrait.AddChild(OperationsApp.Text($"Reservierte Support-Plätze nach dem Start: {op.LateSupportSlots}. Nachrücken nur als Support, ohne Pflichtfragment.", "3ddc7a", 12));
                 AddChild(portrait);
             }

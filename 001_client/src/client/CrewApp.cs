@@ -314,7 +314,7 @@ public partial class CrewApp : Control
                     var location = state.Locations.FirstOrDefault(l => l.Id == me.LocationId)?.Name ?? me.LocationId;
                     text.AddChild(OperationsApp.Text($"{location}  ·  {me.ConnectedTo ?? "nicht verbunden"}", "8aa0b3", 11));
                 }
-                else if (memberPresence == CrewPresence.Away)
+                else if (memberPresence == CrewPresence.Offline)
                 {
                     text.AddChild(OperationsApp.Text(
                         "Offline. Nach der Rückkehr übernimmt die Person ihren Platz wieder.", "8aa0b3", 11));
@@ -337,7 +337,7 @@ public partial class CrewApp : Control
                                 () => _submit($"crew promote {member.Id}")));
                         }
                     }
-                    if (memberPresence == CrewPresence.Available)
+                    if (memberPresence == CrewPresence.Online)
                     {
                         var cover = OperationsApp.Button("Trace abschirmen",
                             () => _submit($"run monitor_bypass {member.Id}"));

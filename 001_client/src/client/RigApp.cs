@@ -31,7 +31,7 @@ public partial class RigApp : Control
 
         var top = new HBoxContainer();
         top.AddThemeConstantOverride("separation", 12);
-        top.AddChild(new Pictogram(VisualIcon.Rig, new AccessibilitySettings(), 26));
+        top.AddChild(new Pictogram(VisualIcon.Computer, new AccessibilitySettings(), 26));
         var heading = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         heading.AddChild(OperationsApp.Text("EIGENES RIG", "3ddc7a", 11, true, false));
         heading.AddChild(OperationsApp.Text("Teile tauschen, Scanner bauen, Freigaben lesen.", "e8eef4", 16, true, false));
@@ -65,8 +65,8 @@ public partial class RigApp : Control
 
     public void NoteFeedback(CommandFeedbackKind kind, string text)
     {
-        if (kind == CommandFeedbackKind.Queued) _pending = text;
-        if (kind is CommandFeedbackKind.Fulfilled or CommandFeedbackKind.Rejected) _pending = null;
+        if (kind == CommandFeedbackKind.Pending) _pending = text;
+        if (kind is CommandFeedbackKind.Confirmed or CommandFeedbackKind.Rejected) _pending = null;
         _key = "";
         if (_state is not null) Refresh(_state);
     }

@@ -34,7 +34,7 @@ public partial class RackApp : Control
     public void NoteFeedback(CommandFeedbackKind kind, string text)
     {
         if (kind == CommandFeedbackKind.Pending) _pending = text;
-        if (kind is CommandFeedbackKind.Succeeded or CommandFeedbackKind.Failed) _pending = null;
+        if (kind is CommandFeedbackKind.Confirmed or CommandFeedbackKind.Rejected) _pending = null;
         _key = "";
     }
 

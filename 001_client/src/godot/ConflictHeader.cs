@@ -17,7 +17,7 @@ public partial class ConflictHeader : Control
         Fit();
     }
 
-    public void Show(GameStateDto state, string revierId)
+    public void Show(GameStateDto state, string? revierId = null)
     {
         _frame = ArtCatalog.ConflictHeader(state, revierId, ArtStore.Settings);
         _shown = true;

@@ -5,7 +5,7 @@ public static class GameFactory
 {
     public const int StartMoney = 500;
 
-    public static GameState CreateNewGame(string alias)
+    public static GameState CreateNewGame(string alias, string? playerId = null)
     {
         var state = new GameState(CampaignContent.Standard);
         var world = state.World;
@@ -16,7 +16,7 @@ public static class GameFactory
         PublicDirectory.Install(world);
         state.Alpha = new OnlineAlpha(state);
 
-        var player = state.AddPlayer(PlayerIdOf(alias), alias);
+        var player = state.AddPlayer(playerId ?? PlayerIdOf(alias), alias);
         player.Money = StartMoney;
         state.Alpha.Workshop.Ensure(player);
         var pc = PublicDirectory.CreateOwnPc(player);

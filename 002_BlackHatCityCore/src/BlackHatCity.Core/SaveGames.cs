@@ -38,7 +38,9 @@ public static class SaveGames
             Decisions: state.Campaign.Decisions,
             Reputation: state.Reputation.ToDictionary(pair => pair.Key.ToString(), pair => pair.Value),
             Stats: player.Stats,
-            PlayerBlob: PlayerPersistence.Serialize(player));
+            PlayerBlob: PlayerPersistence.Serialize(player),
+            PlayerId: player.Id,
+            Meta: state.ExportMeta());
         return JsonSerializer.Serialize(save, new JsonSerializerOptions { WriteIndented = true });
     }
 
@@ -51,7 +53,7 @@ public static class SaveGames
             throw new NotSupportedException($"Spielstand-Version {save.Version} wird nicht unterstützt.");
         }
 
-        var state = GameFactory.CreateNewGame(save.Alias);
+        var state = GameFactory.CreateNewGame(save.Alias, save.PlayerId);
         state.Campaign.Index = Math.Clamp(save.CampaignIndex, 0, state.Content.MainLine.Count);
         state.Campaign.IsComplete = save.CampaignComplete;
         state.Campaign.Ending = save.Ending;
@@ -89,6 +91,8 @@ public static class SaveGames
             if (Enum.TryParse<Faction>(key, out var faction)) state.Reputation[faction] = value;
         }
         if (save.PlayerBlob is { Length: > 0 } blob) PlayerPersistence.Apply(state.Primary, blob);
+        player.Jobs.OfferStandard(state.Jobs); // Angebote stehen nicht im Blob: neu auslegen.
+        if (save.Meta is not null) state.ImportMeta(save.Meta);
         return state;
     }
 }

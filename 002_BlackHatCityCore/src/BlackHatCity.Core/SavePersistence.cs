@@ -26,7 +26,14 @@ public static class PlayerPersistence
         p.JailUntilTick, p.Reputation, p.Jobs.Done, p.Jobs.StandardIndex, p.CrewId,
         p.Jobs.Completed.ToArray(),
         p.Jobs.Active.Select(ToSavedJob).ToArray(),
-        p.Laptop.DownloadSpeed, p.Laptop.UploadSpeed, p.QuickConnect, p.LogDeleterLevel), Json);
+        p.Laptop.DownloadSpeed, p.Laptop.UploadSpeed, p.QuickConnect, p.LogDeleterLevel,
+        p.Rig is null ? null : new SavedRig(p.Rig.Installed.Values.Select(ToSavedPart).ToArray(), p.Rig.Stock.Select(ToSavedPart).ToArray()),
+        p.Pickup.Select(ToSavedPart).ToArray(), p.ModuleSlots.ToArray(), p.CraftedModules.ToArray(), p.Cards.ToArray(), p.EquippedCard,
+        p.Cosmetics.ToArray(), p.WornCosmetic, new Dictionary<string, int>(p.Materials)), Json);
+
+    private static SavedPart ToSavedPart(PartItem i) => new(i.Id, i.Model, i.Slot.ToString(), i.Name, i.Value);
+    private static PartItem? FromSavedPart(SavedPart s) => !Enum.TryParse<PartSlot>(s.Slot, out var slot) || string.IsNullOrWhiteSpace(s.Id) || s.Value <= 0
+        ? null : new PartItem { Id = s.Id, Model = s.Model, Slot = slot, Name = s.Name, Value = s.Value };
 
     private static SavedJob ToSavedJob(Job j) => new(
         j.Id, j.Track.ToString(), j.Title, j.Brief, j.TargetIp, j.TargetName,
@@ -98,5 +105,26 @@ public static class PlayerPersistence
             p.Inventory[f.Name] = new SimFile(f.Name, f.SizeMb,
                 Enum.TryParse(f.Kind, out FileKind k) ? k : FileKind.Data,
                 f.Encrypted, f.Value, f.Content);
+        // Rig, Abholfach, Module, Karten, Gehäuse und Material; ein älterer Blob ohne Rig behält das Start-Rig.
+        if (d.Rig is not null)
+        {
+            p.Rig = new Rig();
+            foreach (var part in d.Rig.Installed.Select(FromSavedPart).OfType<PartItem>()) p.Rig.Installed[part.Slot] = part;
+            p.Rig.Stock.AddRange(d.Rig.Stock.Select(FromSavedPart).OfType<PartItem>());
+        }
+        p.Pickup.Clear();
+        p.Pickup.AddRange((d.Pickup ?? []).Select(FromSavedPart).OfType<PartItem>());
+        p.ModuleSlots.Clear();
+        p.ModuleSlots.AddRange(d.ModuleSlots ?? []);
+        p.CraftedModules.Clear();
+        p.CraftedModules.UnionWith(d.CraftedModules ?? []);
+        p.Cards.Clear();
+        p.Cards.UnionWith(d.Cards ?? []);
+        p.EquippedCard = d.EquippedCard;
+        p.Cosmetics.Clear();
+        p.Cosmetics.UnionWith(d.Cosmetics ?? []);
+        p.WornCosmetic = d.WornCosmetic;
+        p.Materials.Clear();
+        foreach (var (id, count) in d.Materials ?? []) p.Materials[id] = count;
     }
 }

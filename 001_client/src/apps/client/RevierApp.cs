@@ -107,7 +107,7 @@ public partial class RevierApp : Control
         if (_cards.GetChildCount() == 0) _cards.AddChild(OperationsApp.Text("Zwei Reviere im Katalog: Hafen und Leitung.", "8197a9", 13, true));
         OperationsApp.Clear(_hosts);
         foreach (var a in r?.Alerts ?? Array.Empty<string>()) _hosts.AddChild(OperationsApp.Text(a, "eac782", 13, true));
-        foreach (var host in ConflictFx.RevierHosts(state)) _hosts.AddChild(ConflictBoards.Host(host));
+        foreach (var npc in ConflictFx.RevierHosts(state)) _hosts.AddChild(ConflictBoards.Host(npc));
         if (ConflictFx.RevierHosts(state).Count == 0) _hosts.AddChild(OperationsApp.Text("NPC-Hosts erscheinen nach Öffnen oder Raid. Verdeckte fremde Implantate fehlen in dieser Sicht, bis sie untersucht sind.", "8197a9", 13, true));
         OperationsApp.Clear(_caps);
         foreach (var c in r?.Caps ?? Array.Empty<string>()) _caps.AddChild(OperationsApp.Text(c, "8197a9", 12, true));

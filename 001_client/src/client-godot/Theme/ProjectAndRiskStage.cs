@@ -26,9 +26,9 @@ public partial class ProjectStageBoard : Control
         var labels = new[] { "GESTARTET", "IM BAU", "ABSCHLUSS" };
         int progress = _face.Stage switch
         {
-            ProjectStage.Gestartet => 0,
-            ProjectStage.Bau => 1,
-            ProjectStage.Abschluss => 2,
+            ProjectStage.Started => 0,
+            ProjectStage.Building => 1,
+            ProjectStage.Complete => 2,
             _ => -1
         };
         float gap = 8f;
@@ -36,12 +36,12 @@ public partial class ProjectStageBoard : Control
         for (int i = 0; i < 3; i++)
         {
             var rect = new Rect2(i * (width + gap), 4, width, Size.Y - 8);
-            bool complete = progress >= i && _face.Stage != ProjectStage.Unbekannt;
+            bool complete = progress >= i && _face.Stage != ProjectStage.Absent;
             DrawRect(rect, new Color(complete ? "0c121c" : "101820"), true);
             DrawRect(rect, new Color(complete ? "3ddc7a" : "2a3a55"), false, 1.5f);
             DrawString(ThemeDB.FallbackFont, rect.Position + new Vector2(8, 18), labels[i],
                 HorizontalAlignment.Left, -1, 11, new Color(complete ? "e8eef4" : "8aa0b3"));
-            if (i == 1 && _face.Stage is ProjectStage.Bau or ProjectStage.Abschluss)
+            if (i == 1 && _face.Stage is ProjectStage.Building or ProjectStage.Complete)
                 DrawString(ThemeDB.FallbackFont, rect.Position + new Vector2(8, 36),
                     $"{_face.Pooled}/{_face.Goal} CR", HorizontalAlignment.Left, -1, 12,
                     new Color("e6a23c"));

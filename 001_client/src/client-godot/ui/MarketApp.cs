@@ -80,8 +80,8 @@ public partial class MarketApp : Control
             // Vergleich gegen die aktuell eingebaute Komponente, nicht den Tauschpartner-Wert.
             var live = row with { Compare = CommerceFx.CompareInstall(me.Rig, row.Slot, row.Value, row.Unit) };
             _deliveries.AddChild(CommerceBoards.WareRow(live));
-            if (live.Place == WarePlace.Zustellung) { var id = live.ItemId; _deliveries.AddChild(OperationsApp.Button("Einbauen", () => _submit("rig install " + id))); }
-            if (live.Place == WarePlace.Abholfach) { var id = live.ItemId; var pickup = OperationsApp.Button("Abholen", () => _submit("markt abholen " + id)); pickup.Disabled = (me.Rig?.Stock.Count ?? 0) >= (me.Rig?.StockCapacity ?? 6); _deliveries.AddChild(pickup); }
+            if (live.Place == WarePlace.BoughtDeliveredStock) { var id = live.ItemId; _deliveries.AddChild(OperationsApp.Button("Einbauen", () => _submit("rig install " + id))); }
+            if (live.Place == WarePlace.BoughtDeliveredPickup) { var id = live.ItemId; var fetch = OperationsApp.Button("Abholen", () => _submit("markt abholen " + id)); fetch.Disabled = (me.Rig?.Stock.Count ?? 0) >= (me.Rig?.StockCapacity ?? 6); _deliveries.AddChild(fetch); }
         }
         var licenses = state.Licenses?.Listings ?? Array.Empty<LicenseListingDto>();
         if (licenses.Count == 0) _licenses.AddChild(OperationsApp.Text("Keine verkäuflichen Software-Lizenzen. Persönliche Builds werden nicht geklont. Fenster „Lizenzen“.", "8197a9", 12, true));
@@ -124,7 +124,7 @@ public partial class MarketApp : Control
             var ware = new WareCard(part0.Id, part0.Id, part0.Name, part0.Model, part0.Slot, part0.Value,
                 part0.Unit, "Zustellung", 0, 0, CommerceFx.Condition(part0.Model, part0.Value, part0.Unit),
                 CommerceFx.CompareInstall(me.Rig, part0.Slot, part0.Value, part0.Unit),
-                WarePlace.Abholfach, CommerceFx.PlaceLabel(WarePlace.Abholfach), true);
+                WarePlace.BoughtDeliveredPickup, CommerceFx.PlaceLabel(WarePlace.BoughtDeliveredPickup), true);
             _pickup.AddChild(CommerceBoards.WareRow(ware));
             var row = new HFlowContainer(); row.AddThemeConstantOverride("h_separation", 8); _pickup.AddChild(row);
             var id = part0.Id;

@@ -204,13 +204,13 @@ public partial class OperationsApp : Control
     public void NoteFeedback(CommandFeedbackKind kind, string text)
     {
         // Bestätigter Befehl geht an die Bühne, Ablehnung verwirft die Merkzeile.
-        if (kind == CommandFeedbackKind.Sent) _pendingCommand = text;
+        if (kind == CommandFeedbackKind.Pending) _pendingCommand = text;
         if (kind == CommandFeedbackKind.Confirmed && _pendingCommand is { Length: > 0 })
         {
             _scene.NoteConfirmed(_pendingCommand);
             _pendingCommand = null;
         }
-        if (kind == CommandFeedbackKind.Refused) _pendingCommand = null;
+        if (kind == CommandFeedbackKind.Rejected) _pendingCommand = null;
 
         var label = PlaySpace.FeedbackLabel(kind);
         if (label.Length == 0) { _feedback.Text = ""; return; }
@@ -397,7 +397,7 @@ public partial class OperationsApp : Control
 
     internal static void Clear(Node parent)
     { foreach(var child in parent.GetChildren()){parent.RemoveChild(child);child.QueueFree();} }
-    internal static Label Text(string text,string color, int size, bool wrap=true, bool clip=false)
+    internal static Label Text(string text,string color = VisualStyle.Text, int size = 12, bool wrap=true, bool clip=false)
     {
         var label = new Label{Text=text,AutowrapMode=wrap?TextServer.AutowrapMode.WordSmart:TextServer.AutowrapMode.Off,ClipText=clip};
         if (!wrap) { label.SizeFlagsHorizontal = SizeFlags.ShrinkBegin; label.SizeFlagsVertical = SizeFlags.ShrinkCenter; }

@@ -3,6 +3,7 @@ using BlackHatCity.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using static Godot.Control;
 
 namespace BlackHatCity.Client;
 
@@ -101,7 +102,7 @@ public static class CommerceBoards
     public static Control WareRow(WareCard card)
     {
         var slot = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
-        var reserved = card.Place == WarePlace.Equipped;
+        var reserved = card.Place == WarePlace.Reserved;
         slot.AddThemeStyleboxOverride("panel", Box("101820", reserved ? "e6a23c" : "24344c"));
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 10);
@@ -242,7 +243,7 @@ public static class CommerceBoards
         box.AddChild(Line(side.Alias, "e8eef4", 14));
         box.AddChild(Line($"{side.Kind}  ·  {side.Label}", "3ddc7a", 12));
         box.AddChild(Line(side.ConsentLabel, danger ? "e4455f"
-            : side.Consent == ConsentMark.Accepted ? "a3e9c4" : "8aa0b3", 12));
+            : side.Consent == ConsentMark.Current ? "a3e9c4" : "8aa0b3", 12));
         frame.AddChild(box);
         return frame;
     }
@@ -257,7 +258,7 @@ public static class CommerceBoards
 
     private static string PlaceColor(WarePlace place) => place switch
     {
-        WarePlace.Equipped => "e6a23c",
+        WarePlace.Reserved => "e6a23c",
         WarePlace.Vault => "3ddc7a",
         WarePlace.Personal => "e6a23c",
         WarePlace.DriveBay => "a3e9c4",

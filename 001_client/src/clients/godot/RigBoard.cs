@@ -112,7 +112,7 @@ public partial class RigBoard : Control
 
             // Gehäuse jedes Bays, mit Besitzrahmen
             DrawRect(rect, new Color(night, 0.72f));
-            if (kind == PossessionKind.GewonnenJetzt)
+            if (kind == PossessionKind.Pending)
                 DrawDashedRect(rect, alert, 1.6f);
             else
                 DrawRect(rect, selected ? link : ink, false, selected ? 2.4f : 1.4f);
@@ -122,10 +122,10 @@ public partial class RigBoard : Control
             var spriteRect = new Rect2(rect.Position.X + 6,
                 rect.Position.Y + (rect.Size.Y - SpritePx) / 2f, SpritePx, SpritePx);
             var textX = TextPad;
-            var spriteTint = kind == PossessionKind.GewonnenJetzt
+            var spriteTint = kind == PossessionKind.Pending
                 ? new Color(1, 1, 1, 0.6f) : Colors.White;
 
-            if (kind == PossessionKind.Eingespeist)
+            if (kind == PossessionKind.Locked)
             {
                 // LOCKED: name the reason so the player can earn it
                 DrawLock(spriteRect.GetCenter(), muted);
@@ -157,7 +157,7 @@ public partial class RigBoard : Control
                 DrawString(ThemeDB.FallbackFont, rect.Position + new Vector2(textX, 50),
                     $"{installed.Value} {installed.Unit}", HorizontalAlignment.Left,
                     -1, 11, ink);
-                if (kind == PossessionKind.GewonnenJetzt && offer is not null)
+                if (kind == PossessionKind.Pending && offer is not null)
                 {
                     // Vergleich: eingebautes Teil gegen das Angebot
                     var compare = OwnershipFx.Compare(installed, offer);
@@ -171,11 +171,11 @@ public partial class RigBoard : Control
                 DrawString(ThemeDB.FallbackFont, rect.Position + new Vector2(textX, rect.Size.Y - 8),
                     $"{installed.Model} · {shortId}",
                     HorizontalAlignment.Left, -1, 9, muted);
-                var tag = kind == PossessionKind.ImAngebot ? "EINGEBAUT"
+                var tag = kind == PossessionKind.Installed ? "EINGEBAUT"
                     : OwnershipFx.KindLabel(kind);
                 DrawString(ThemeDB.FallbackFont, rect.Position + new Vector2(rect.Size.X - 78, 16), tag,
                     HorizontalAlignment.Left, -1, 9,
-                    kind == PossessionKind.ImAngebot ? link : ink);
+                    kind == PossessionKind.Installed ? link : ink);
             }
         }
     }

@@ -27,7 +27,7 @@ public partial class GuideStrip : PanelContainer
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 8);
         AddChild(row);
-        row.AddChild(new PortraitSprite(ArtCatalog.PortraitRole.Guide, 48) { SizeFlagsVertical = SizeFlags.ShrinkBegin });
+        row.AddChild(new PortraitSprite(ArtCatalog.PortraitRole.Client, 48) { SizeFlagsVertical = SizeFlags.ShrinkBegin });
         _mark = new PlaceMark { CustomMinimumSize = new Vector2(64, 44), SizeFlagsVertical = SizeFlags.ShrinkBegin };
         row.AddChild(_mark);
         _second = new PlaceMark { CustomMinimumSize = new Vector2(64, 44), Visible = false, SizeFlagsVertical = SizeFlags.ShrinkBegin };

@@ -1,7 +1,7 @@
 namespace BlackHatCity.Core;
 
 /// <summary>Der ganze Spielstand einer Session: Welt, Spieler, Crews, Märkte, Kampagne und die Alpha-Desks.</summary>
-public sealed class GameState(CampaignDefinition content)
+public sealed partial class GameState(CampaignDefinition content)
 {
     private int _nextAccount = 4711;
 

@@ -1,13 +1,14 @@
 namespace BlackHatCity.Core;
 
-/// <summary>Der Spielstand als Datei: Primärspieler, Welt, Kampagne und der Spieler-Blob.</summary>
+/// <summary>Der Spielstand als Datei: Primärspieler, Welt, Kampagne, der Spieler-Blob und die Register-Blobs (<see cref="GameState.ExportMeta"/>).</summary>
 public sealed record SaveGame(
     int Version, string Alias, int Money, double Trace, int Battery, int BatteryCapacity, int Damage,
     int Cpu, int Ram, int StorageMb, int UsedStorageMb, string LocationId,
     long Tick, int Day, int Hour, Weather Weather, int PoliceLevel,
     int CampaignIndex, bool CampaignComplete, Ending Ending,
     IReadOnlyList<string> Inventory, IReadOnlyList<string> UnlockedCommands, IReadOnlyList<string> CompletedMissions,
-    Dictionary<string, string> Decisions, Dictionary<string, int> Reputation, PlayerStats? Stats, string? PlayerBlob);
+    Dictionary<string, string> Decisions, Dictionary<string, int> Reputation, PlayerStats? Stats, string? PlayerBlob,
+    string? PlayerId = null, IReadOnlyDictionary<string, string>? Meta = null);
 
 /// <summary>Die Spielerdaten im Spieler-Blob.</summary>
 public sealed record PlayerSave(
@@ -17,7 +18,10 @@ public sealed record PlayerSave(
     int Loan, IReadOnlyList<BankTransaction> Transactions, bool Uplink, string? UplinkAccess,
     IReadOnlyList<SavedHostFile> Inventory, long JailUntilTick, int Reputation, int JobsDone, int StandardIndex, string? CrewId,
     IReadOnlyList<string>? CompletedJobs, IReadOnlyList<SavedJob>? ActiveJobs,
-    int DownloadSpeed, int UploadSpeed, bool QuickConnect, int LogDeleterLevel);
+    int DownloadSpeed, int UploadSpeed, bool QuickConnect, int LogDeleterLevel,
+    SavedRig? Rig = null, IReadOnlyList<SavedPart>? Pickup = null, IReadOnlyList<string>? ModuleSlots = null,
+    IReadOnlyList<string>? CraftedModules = null, IReadOnlyList<string>? Cards = null, string? EquippedCard = null,
+    IReadOnlyList<string>? Cosmetics = null, string? WornCosmetic = null, Dictionary<string, int>? Materials = null);
 
 /// <summary>Ein angenommener Job im Spieler-Blob.</summary>
 public sealed record SavedJob(

@@ -28,6 +28,9 @@ public sealed class AccessibilitySettings
         return Summary();
     }
 
+    /// <summary>A UI hex colour under high contrast: muted grey steps up to the text colour.</summary>
+    public string High(string hex) => HighContrast && hex == VisualStyle.Muted ? VisualStyle.Text : hex;
+
     public string Summary() => $"Kontrast {(HighContrast ? "an" : "aus")} · Farbenblind {ColorBlindMode} · Bewegung {(ReducedMotion ? "reduziert" : "voll")} · UI {UiScalePercent}% · Zeilen {LineSpacingPercent}%";
     private static string Invalid(string setting) => "Unbekannte Einstellung: " + setting + ". Optionen: contrast, colorblind, motion, scale, spacing, bind.";
     private static bool ParseBool(string value, bool fallback) => value.ToLowerInvariant() switch { "on" or "an" or "true" or "1" or "yes" or "ja" => true, "off" or "aus" or "false" or "0" or "no" or "nein" => false, _ => !fallback };

@@ -30,4 +30,8 @@ public enum VisualIcon
     Territory,
     Collection,
     Mods,
+    // The client's pictogram vocabulary (Pictogram, MapLegend, StyleLegend).
+    Selected, Traced, Chip, Json, Link, ContrastHigh, MotionReduced, Opportunity, ConnectionStrong, Database, ContactsList,
+    Radar, Detection, SignalBad, ConnectionWeak, WarningTriangle, BriefcaseTech, Coin, Log, Stats, CooldownBar,
+    ObjectiveTech, Reputation, SlammingCard, DrawCard, TradeCards, NodeHotspot,
 }

@@ -8,4 +8,8 @@ public enum WarePlace
     BoughtDeliveredPickup = 2,
     PickedUp = 3,
     Installed = 4,
+    Vault = 5,
+    Personal = 6,
+    DriveBay = 7,
+    Listed = 8,
 }

@@ -4,15 +4,15 @@ public enum ArenaKind { SafePublic, PrivatePve, ParticipationOpen, ConfirmedPvp 
 
 public enum AuditStatus { Clean, Unchecked }
 
-public enum CollectibleKind { Blueprint, Material, Module, Card, Cosmetic, Rack }
+public enum CollectibleKind { Blueprint, Material, Module, Card, Cosmetic, Rack, Achievement, Monument, Boss, Vintage, Titleholder }
 
-public enum CommandFeedbackKind { Idle, Pending, Confirmed, Rejected }
+public enum CommandFeedbackKind { Idle, Pending, Confirmed, Rejected, Ambiguous }
 
-public enum ConsentMark { None, Current, Stale }
+public enum ConsentMark { None, Current, Stale, Refused }
 
 public enum CosmeticCoverage { Applied, PreviewOnly, OpenExtension, LaterCut }
 
-public enum CrewMarkKind { Help, Handoff, Support, Cover, Fragment }
+public enum CrewMarkKind { Help, Handoff, Support, Cover, Fragment, Target }
 
 public enum CrewPresence { Online, Offline, Reconnect }
 
@@ -68,10 +68,10 @@ public enum SiteAccess { Guest, Publisher, Admin }
 
 public enum SiteBlockKind { Text, CrewCard, Depot, Shop }
 
-public enum SiteLayer { Visit, Publish, Manage }
+public enum SiteLayer { Visit, Publish, Manage, PlayerSite }
 
 public enum StageAction { Idle, Scan, Access, Link, Decrypt, Transfer, Logs, Disconnect }
 
 public enum StageInterrupt { None, RouteBroken, LinkLost, ProcessStopped, Isolated }
 
-public enum StageKind { Unknown, Workstation, Gateway, Archive, FileServer, CryptoVault }
+public enum StageKind { Unknown, Workstation, Gateway, Archive, FileServer, CryptoVault, Login, Ice, Proxy, Honeypot }

@@ -13,4 +13,4 @@ public sealed record AlphaLootDto(string Kind, string Name, string Destination, 
 public sealed record AlphaUnlockGainDto(string Id, string Title);
 
 /// <summary>The one explicit next action shown in the return panel.</summary>
-public sealed record AlphaNextStepDto(string Title, string Detail, string OpenApp, string Command);
+public sealed record AlphaNextStepDto(string Title, string Detail, string OpenApp, string Command = null);

@@ -111,7 +111,7 @@ public partial class SammlungApp : Control
             _cards.AddChild(OperationsApp.Text($"{OwnershipFx.KindLabel(kind)}  {card.Name}", OwnershipFx.KindColor(kind), 14));
             _cards.AddChild(OperationsApp.Text("Nutzen: " + card.Benefit, "a3e9c4"));
             _cards.AddChild(OperationsApp.Text("Nachteil: " + card.Downside, "8aa0b3"));
-            if (kind == PossessionKind.PendingSnapshot)
+            if (kind == PossessionKind.Pending)
             {
                 _cards.AddChild(OperationsApp.Text("AUSSTEHEND  /  Besitz ändert sich erst nach Bestätigung.", "e6a23c"));
                 continue;
@@ -150,7 +150,7 @@ public partial class SammlungApp : Control
             foreach (var theme in desk.Themes)
             {
                 var kind = OwnershipFx.OfTheme(theme, _pending);
-                if (!theme.Owned && kind != PossessionKind.PendingSnapshot)
+                if (!theme.Owned && kind != PossessionKind.Pending)
                     _cards.AddChild(OperationsApp.Text(
                         $"{OwnershipFx.KindLabel(kind)}  {theme.Name}  ·  VORSCHAU legt nichts an",
                         OwnershipFx.KindColor(kind)));
@@ -171,14 +171,14 @@ public partial class SammlungApp : Control
 
                 var wear = OperationsApp.Button(
                     theme.Worn ? "● " + theme.Name
-                    : kind == PossessionKind.PendingSnapshot ? "AUSSTEHEND " + theme.Name
+                    : kind == PossessionKind.Pending ? "AUSSTEHEND " + theme.Name
                     : "Anlegen " + theme.Name,
                     () =>
                     {
                         CosmeticTheme.SessionPreview = theme.Id;
                         _submit("theme " + theme.Id);
                     });
-                wear.Disabled = !theme.Owned || theme.Worn || kind == PossessionKind.PendingSnapshot;
+                wear.Disabled = !theme.Owned || theme.Worn || kind == PossessionKind.Pending;
                 themes.AddChild(wear);
             }
             var revert = OperationsApp.Button("Zurück", () =>

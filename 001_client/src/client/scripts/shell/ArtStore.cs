@@ -42,10 +42,11 @@ public static class ArtStore
     }
 
     /// <summary>Zeichnet die Grafik in rect; trägt sie Zustand, bekommt sie bei hohem Kontrast einen Rahmen.</summary>
-    public static bool Draw(CanvasItem item, string file, Rect2 rect, Color? modulate = null, bool carriesState = false)
+    public static bool Draw(CanvasItem item, string file, Rect2 rect, Color? modulate = null, bool carriesState = false, bool pixelArt = false)
     {
         var texture = Get(file);
         if (texture is null) return false;
+        if (pixelArt) item.TextureFilter = CanvasItem.TextureFilterEnum.Nearest;
         item.DrawTextureRect(texture, rect, false, modulate ?? Colors.White);
         if (carriesState && (Settings?.HighContrast ?? false))
             item.DrawRect(rect, new Color(VisualStyle.LinkOf(Settings)), false, 2f);

@@ -107,7 +107,7 @@ public partial class DiscoveryCanvas : Control
         {
             SelectedId = (_ordered.FirstOrDefault(n => n.Role == MapRole.Entry)
                 ?? _ordered.FirstOrDefault(n => n.Role == MapRole.Objective)
-                ?? _ordered.FirstOrDefault(n => n.Role == MapRole.Control)
+                ?? _ordered.FirstOrDefault(n => n.Role == MapRole.Home)
                 ?? _ordered.FirstOrDefault())?.Id;
         }
         QueueRedraw();
@@ -222,11 +222,11 @@ public partial class DiscoveryCanvas : Control
     internal static string RoleText(MapRole role) => role switch
     {
         MapRole.Entry => "EINSTIEG",
-        MapRole.Mine => "DEIN RELAY",
-        MapRole.Access => "ZUGANGSWEG",
+        MapRole.OwnRelay => "DEIN RELAY",
+        MapRole.Hop => "ZUGANGSWEG",
         MapRole.Objective => "ZIEL",
         MapRole.Public => "ÖFFENTLICH",
-        MapRole.Control => "DEIN RECHNER",
+        MapRole.Home => "DEIN RECHNER",
         _ => "NEBENZIEL"
     };
 
@@ -351,7 +351,7 @@ public partial class DiscoveryCanvas : Control
             .GroupBy(n => n.Ip)
             .ToDictionary(g => g.Key, g => Screen(World(g.First())));
 
-        var home = _ordered.FirstOrDefault(n => n.Role == MapRole.Control);
+        var home = _ordered.FirstOrDefault(n => n.Role == MapRole.Home);
         var homePoint = home != null && byId.TryGetValue(home.Id, out var hp) ? hp : Screen(new Vector2(96, 118));
         foreach (var region in regions) DrawRegion(region, cluster);
         foreach (var link in Links)
@@ -398,7 +398,7 @@ public partial class DiscoveryCanvas : Control
         {
             // At zoom-out only the route, special roles, fresh arrivals and
             // the current selection need their own card.
-            if (cluster && !_freshIds.Contains(node.Id) && node.Role != MapRole.Control
+            if (cluster && !_freshIds.Contains(node.Id) && node.Role != MapRole.Home
                 && node.Role != MapRole.Objective && node.Id != SelectedId) continue;
             DrawNode(node, Screen(World(node)), accent, chance, danger, MarksOn(node), ConflictOn(node));
         }
@@ -561,16 +561,16 @@ public partial class DiscoveryCanvas : Control
         {
             var markColor = crewMark.Kind switch
             {
-                CrewMarkKind.Distress or CrewMarkKind.Putting or CrewMarkKind.Watching => chance,
+                CrewMarkKind.Help or CrewMarkKind.Fragment or CrewMarkKind.Cover => chance,
                 CrewMarkKind.Handoff => accent,
                 _ => new Color("a3e9c4")
             };
             var caption = crewMark.Kind switch
             {
-                CrewMarkKind.Distress => "HILFERUF",
+                CrewMarkKind.Help => "HILFERUF",
                 CrewMarkKind.Handoff => "ÜBERGEBEN",
-                CrewMarkKind.Watching => "DECKUNG",
-                CrewMarkKind.Putting => "FRAGMENT OFFEN",
+                CrewMarkKind.Cover => "DECKUNG",
+                CrewMarkKind.Fragment => "FRAGMENT OFFEN",
                 _ => "UNTERSTÜTZUNG AKTIV"
             };
             DrawCircle(p + new Vector2(40, badgeY - 6), 4, markColor);
@@ -604,7 +604,7 @@ public partial class DiscoveryCanvas : Control
     // A crew system is titled from its own name.
     private static string CardTitle(MapNode node)
     {
-        if (node.Role == MapRole.Control) return node.Name.Split(" / ")[0];
+        if (node.Role == MapRole.Home) return node.Name.Split(" / ")[0];
         var parts = node.Name.Split(" / ");
         return parts.Length > 1 ? parts[^1] : parts[0];
     }
@@ -613,7 +613,7 @@ public partial class DiscoveryCanvas : Control
     private bool DrawnInCluster(string id)
     {
         var node = _ordered.FirstOrDefault(n => n.Id == id);
-        return node != null && (_freshIds.Contains(id) || node.Role is MapRole.Objective or MapRole.Control || node.Id == SelectedId);
+        return node != null && (_freshIds.Contains(id) || node.Role is MapRole.Objective or MapRole.Home || node.Id == SelectedId);
     }
 
     private void DrawShield(Vector2 p, Color color) =>
@@ -623,11 +623,11 @@ public partial class DiscoveryCanvas : Control
     {
         switch (glyph)
         {
-            case MapGlyph.Uplink: DrawCircle(p, 7, color); DrawArc(p, 12, -0.7f, 0.7f, 8, color, 1.4f); DrawArc(p, 12, 2.4415927f, 3.8415928f, 8, color, 1.4f); break;
-            case MapGlyph.Terminal:
-            case MapGlyph.Vault: DrawRect(new Rect2(p + new Vector2(-14, -10), new Vector2(28, 16)), color, false, 2f); DrawLine(p + new Vector2(0, 6), p + new Vector2(0, 10), color, 2f); DrawLine(p + new Vector2(-9, 10), p + new Vector2(9, 10), color, 2f); break;
-            case MapGlyph.Sentinel: DrawShield(p, color); DrawCircle(p, 2, color); break;
-            case MapGlyph.Surface: DrawArc(p, 10, 0, Mathf.Tau, 16, color, 1.6f); DrawLine(p + new Vector2(-10, 0), p + new Vector2(10, 0), color, 1.2f); DrawArc(p, 5, 0, Mathf.Tau, 12, color, 1.2f); break;
+            case MapGlyph.Relay: DrawCircle(p, 7, color); DrawArc(p, 12, -0.7f, 0.7f, 8, color, 1.4f); DrawArc(p, 12, 2.4415927f, 3.8415928f, 8, color, 1.4f); break;
+            case MapGlyph.Workstation:
+            case MapGlyph.Server: DrawRect(new Rect2(p + new Vector2(-14, -10), new Vector2(28, 16)), color, false, 2f); DrawLine(p + new Vector2(0, 6), p + new Vector2(0, 10), color, 2f); DrawLine(p + new Vector2(-9, 10), p + new Vector2(9, 10), color, 2f); break;
+            case MapGlyph.Security: DrawShield(p, color); DrawCircle(p, 2, color); break;
+            case MapGlyph.PublicService: DrawArc(p, 10, 0, Mathf.Tau, 16, color, 1.6f); DrawLine(p + new Vector2(-10, 0), p + new Vector2(10, 0), color, 1.2f); DrawArc(p, 5, 0, Mathf.Tau, 12, color, 1.2f); break;
             default: DrawRect(new Rect2(p + new Vector2(-12, -12), new Vector2(24, 22)), color, false, 2); for (var i = 0; i < 3; i++) DrawLine(p + new Vector2(-8, -7 + i * 6), p + new Vector2(8, -7 + i * 6), color, 1f); break;
         }
     }
