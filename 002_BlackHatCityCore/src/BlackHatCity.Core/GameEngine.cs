@@ -57,6 +57,7 @@ public sealed partial class GameEngine
                 : Alpha.Workshop.UpgradeNext(player, (tokens.ElementAtOrDefault(2) ?? "").ToLowerInvariant())),
             "build" => Build(player, tokens),
             "theme" => Reply(Workbench.Wear(player, tokens.ElementAtOrDefault(1) ?? "")),
+            "loan" => Loan(player, tokens.ElementAtOrDefault(1)),
             _ => Refuse($"Unbekannter Befehl: {tokens[0]}."),
         };
     }
@@ -88,6 +89,16 @@ public sealed partial class GameEngine
             "theme" => Reply(Workbench.Wear(player, id)),
             _ => Lines(Workbench.Describe(player)),
         };
+    }
+
+    /// <summary>Kredit (BankApp): der Betrag kommt aufs Konto, die Schuld wächst um denselben Betrag.</summary>
+    private CommandResult Loan(Player player, string? text)
+    {
+        if (!int.TryParse(text, out var amount) || amount <= 0) return Refuse("loan [Betrag]");
+        player.Money += amount;
+        player.Bank.LoanAmount += amount;
+        player.Bank.Record("Von", "Bank", player.AccountNumber.ToString(), amount, State.World.Tick);
+        return Reply((true, $"Kredit über {amount} CR gutgeschrieben."));
     }
 
     /// <summary>Lässt die Welt <paramref name="ticks"/> Sekunden weiterlaufen.</summary>
