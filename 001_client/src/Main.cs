@@ -24,7 +24,7 @@ public partial class Main : Control
     private readonly GuideStrip _guide = new();
     private readonly TaskManagerOverlay _tasks = new();
     private LiveOpStrip _liveOp = null!;
-    private Control _menu = null!;
+    private MainMenuView _menu = null!;
     private LocalCoopClient? _client;
     private GameStateDto? _state;
     private CollaborationDto? _board;
@@ -38,9 +38,13 @@ public partial class Main : Control
         SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         ArtStore.Bind(_access);
         _menu = new MainMenuView(() => Start(GameFactory.CreateNewGame(Alias)),
-            (_, _) => Start(GameFactory.CreateNewGame(Alias), coop: true),
+            (_, account) => Start(GameFactory.CreateNewGame(Alias, account.Length > 0 ? account : null), coop: true),
             FileAccess.FileExists(SavePath) ? () => Start(SaveGames.Restore(ReadSave())) : null, new MenuPrefs());
         AddChild(_menu);
+        var updates = new UpdateChecker(); // hängt am Menü: das Banner gibt es nur, solange es zu sehen ist
+        updates.UpdateAvailable += _menu.ShowUpdate;
+        _menu.AddChild(updates);
+        updates.Check();
     }
 
     public override void _Process(double delta)
@@ -64,6 +68,11 @@ public partial class Main : Control
         var engine = new GameEngine(game);
         engine.Changed += () => _unsaved = true;
         var session = new AuthoritativeCoopSession(engine, game.PrimaryPlayerId, game.Primary.Alias);
+        // Aktiv ist das erste Mod-Profil (nach Namen); ohne Profil läuft das Spiel ohne Mods.
+        var mods = new GodotModLoader();
+        var profiles = mods.LoadProfilesFile();
+        if (profiles.Names.FirstOrDefault() is { } profile)
+            session.SetActiveMods(mods.LoadProfile(profiles, profile).Where(result => result.Loaded).Select(result => result.Id));
         _client = new LocalCoopClient(session, game.PrimaryPlayerId);
         PlayerLocator.LocalPlayerId = _client.LocalPlayerId;
         _client.MessageReceived += OnMessage;

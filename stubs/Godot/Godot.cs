@@ -22,10 +22,11 @@
 //   `001_client` folder found by walking up from AppContext.BaseDirectory, else the current directory) and "user://"
 //   to a user data folder (the env var GODOT_USER_DIR, else $XDG_DATA_HOME or ~/.local/share, + godot/app_userdata/
 //   BlackHatCity). LoadResourcePack only reports whether the pack file exists (nothing is mounted).
-// - HttpRequest does the real request with System.Net.Http on a worker task. As in Godot, RequestCompleted is raised
-//   on the main thread: the next SceneTree.ProcessFrame delivers every finished request of a node that is inside the
-//   tree (a request is cancelled when its node leaves the tree). SceneTree.WaitForRequests blocks until the pending
-//   requests have finished, so a host can make that delivery deterministic.
+// - HttpRequest does the real request with System.Net.Http on a worker task (with DownloadFile set, the body goes to
+//   that file). As in Godot, RequestCompleted is raised on the main thread: the next SceneTree.ProcessFrame delivers
+//   every finished request of a node that is inside the tree (a request is cancelled when its node leaves the tree).
+//   SceneTree.WaitForRequests blocks until the pending requests have finished, so a host can make that delivery
+//   deterministic. OS.GetEnvironment reads the process environment.
 // - OS.ShellOpen prints the URI to stdout; DisplayServer/AudioServer store their settings; GD prints to stdout/stderr.
 //
 // What it does not do: no rendering (every Draw* call draws nothing, fonts and images are plain holders), no layout

@@ -129,6 +129,35 @@ public partial class FileAccess : RefCounted
     protected override void Dispose(bool disposing) => Close();
 }
 
+public partial class DirAccess : RefCounted
+{
+    internal DirAccess() { }
+
+    public static Error MakeDirRecursiveAbsolute(string path)
+    {
+        try { Directory.CreateDirectory(GodotPaths.Globalize(path)); return Error.Ok; }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return Error.CantCreate;
+        }
+    }
+
+    public static Error RemoveAbsolute(string path)
+    {
+        var real = GodotPaths.Globalize(path);
+        try
+        {
+            if (File.Exists(real)) File.Delete(real);
+            else Directory.Delete(real);
+            return Error.Ok;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return Error.Failed;
+        }
+    }
+}
+
 public static class ProjectSettings
 {
     public static string GlobalizePath(string path) => GodotPaths.Globalize(path);
@@ -140,6 +169,9 @@ public static class ProjectSettings
 public static class OS
 {
     public static string GetName() => "Linux";
+
+    /// <summary>The environment variable's value, or "" when it is not set.</summary>
+    public static string GetEnvironment(string variable) => Environment.GetEnvironmentVariable(variable) ?? "";
 
     /// <summary>Stand-in extra: the URIs given to ShellOpen.</summary>
     public static List<string> ShellOpenLog { get; } = new();
@@ -204,6 +236,9 @@ public partial class HttpRequest : Node
     /// <summary>Seconds; 0 means no timeout.</summary>
     public double Timeout { get; set; }
 
+    /// <summary>When set, the body is written to this file (res:// and user:// are mapped) and RequestCompleted gets an empty body.</summary>
+    public string DownloadFile { get; set; } = "";
+
     public event RequestCompletedEventHandler? RequestCompleted;
 
     internal Task? PendingTask => _pending;
@@ -233,7 +268,7 @@ public partial class HttpRequest : Node
         }
         _cancel = new CancellationTokenSource();
         if (Timeout > 0) _cancel.CancelAfter(TimeSpan.FromSeconds(Timeout));
-        _pending = Send(message, _cancel.Token);
+        _pending = Send(message, DownloadFile.Length > 0 ? GodotPaths.Globalize(DownloadFile) : null, _cancel.Token);
         return Error.Ok;
     }
 
@@ -253,7 +288,7 @@ public partial class HttpRequest : Node
         Emit("request_completed", result, code, headers, body);
     }
 
-    private static async Task<(long, long, string[], byte[])> Send(HttpRequestMessage message, CancellationToken cancel)
+    private static async Task<(long, long, string[], byte[])> Send(HttpRequestMessage message, string? downloadFile, CancellationToken cancel)
     {
         try
         {
@@ -263,6 +298,15 @@ public partial class HttpRequest : Node
                 var body = await response.Content.ReadAsByteArrayAsync(cancel).ConfigureAwait(false);
                 var headers = response.Headers.Concat(response.Content.Headers)
                     .SelectMany(h => h.Value.Select(v => h.Key + ": " + v)).ToArray();
+                if (downloadFile is not null)
+                {
+                    try { await File.WriteAllBytesAsync(downloadFile, body, cancel).ConfigureAwait(false); }
+                    catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+                    {
+                        return ((long)Result.DownloadFileCantOpen, (long)response.StatusCode, headers, System.Array.Empty<byte>());
+                    }
+                    body = System.Array.Empty<byte>();
+                }
                 return ((long)Result.Success, (long)response.StatusCode, headers, body);
             }
         }

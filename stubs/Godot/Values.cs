@@ -277,6 +277,7 @@ public enum Error : long
     Unconfigured = 3,
     FileNotFound = 7,
     FileCantOpen = 12,
+    CantCreate = 20,
     CantAcquireResource = 28,
     InvalidData = 30,
     InvalidParameter = 31,

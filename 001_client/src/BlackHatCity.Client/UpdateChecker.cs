@@ -14,7 +14,7 @@ namespace BlackHatCity.Client;
 public partial class UpdateChecker : Node
 {
     // Update-Domain; version.json liegt auf dieser Subdomain.
-    public const string VersionUrl = "https://update.gamesite.example/version.json";
+    public static string VersionUrl => OS.GetEnvironment("HACKERCITY_UPDATE_URL") is { Length: > 0 } url ? url : "https://update.gamesite.example/version.json";
     public const string DownloadPage = "https://gamesite.example";
 
     /// <summary>Emittiert (neueVersion, downloadUrl), wenn ein Update verfügbar ist.</summary>

@@ -20,7 +20,7 @@ public partial class MainMenuView : Control
     private bool _updating;
 
     // Base-URL des Auth-Services.
-    public const string AuthBase = "https://hackercity.example/auth";
+    public static string AuthBase => OS.GetEnvironment("HACKERCITY_AUTH_URL") is { Length: > 0 } url ? url : "https://hackercity.example/auth";
 
     public MainMenuView(Action onSolo, Action<string, string> onOnline, Action onContinue, MenuPrefs prefs)
     {
