@@ -13,6 +13,8 @@ public sealed partial class GameEngine
         Workbench = new ModuleWorkbench(state);
         Campaign = new CampaignRuntime(state);
         if (state.Alpha is { } alpha) alpha.Changed += () => Changed?.Invoke();
+        // Das Spiel beginnt mit dem Auftrag, bei dem die Kampagne steht (neu: der erste, geladen: der gespeicherte Index).
+        if (!state.Campaign.IsComplete) Campaign.StartCurrentMission();
     }
 
     public GameState State { get; }
@@ -58,6 +60,14 @@ public sealed partial class GameEngine
             "build" => Build(player, tokens),
             "theme" => Reply(Workbench.Wear(player, tokens.ElementAtOrDefault(1) ?? "")),
             "loan" => Loan(player, tokens.ElementAtOrDefault(1)),
+            "transfer" => Reply(Transfer(player, tokens)),
+            "buy" => Reply(Buy(player, tokens)),
+            "accept" => Reply(AcceptJob(player, tokens.ElementAtOrDefault(1) ?? "")),
+            "abandon" => Reply(AbandonJob(player, tokens.ElementAtOrDefault(1) ?? "")),
+            "travel" => Reply(Travel(player, tokens.ElementAtOrDefault(1) ?? "")),
+            "uplink" => Reply(Uplink(player)),
+            "breach" => Reply(Breach(player, tokens)),
+            "decide" or "contract" => CampaignCommand(player, tokens),
             _ => Refuse($"Unbekannter Befehl: {tokens[0]}."),
         };
     }
@@ -91,16 +101,6 @@ public sealed partial class GameEngine
         };
     }
 
-    /// <summary>Kredit (BankApp): der Betrag kommt aufs Konto, die Schuld wächst um denselben Betrag.</summary>
-    private CommandResult Loan(Player player, string? text)
-    {
-        if (!int.TryParse(text, out var amount) || amount <= 0) return Refuse("loan [Betrag]");
-        player.Money += amount;
-        player.Bank.LoanAmount += amount;
-        player.Bank.Record("Von", "Bank", player.AccountNumber.ToString(), amount, State.World.Tick);
-        return Reply((true, $"Kredit über {amount} CR gutgeschrieben."));
-    }
-
     /// <summary>Lässt die Welt <paramref name="ticks"/> Sekunden weiterlaufen.</summary>
     public void Tick(int ticks)
     {
@@ -113,7 +113,9 @@ public sealed partial class GameEngine
             Alpha.Reviere.Tick();
             Alpha.Rival.Tick();
             State.Board.Expire(world.Tick);
+            ExpireJobs(world.Tick);
         }
+        WatchMission();
         Changed?.Invoke();
     }
 

@@ -13,6 +13,7 @@ public static class GameFactory
         foreach (var location in state.Content.Locations)
             world.Locations[location.Id] = new Location(location.Id, location.Name, location.District, location.AccessModes ?? [], []);
         world.Routes.AddRange(state.Content.Routes);
+        world.Buildings.AddRange(CityMap.Buildings());
         PublicDirectory.Install(world);
         state.Alpha = new OnlineAlpha(state);
 

@@ -18,6 +18,7 @@ public sealed partial class GameState
             [LicensePersistence.MetaKey] = LicensePersistence.Serialize(this),
             [UsedMarketPersistence.MetaKey] = UsedMarketPersistence.Serialize(this),
             [CollaborationPersistence.MetaKey] = CollaborationPersistence.Serialize(this),
+            [MissionPersistence.MetaKey] = MissionPersistence.Serialize(this),
         };
         if (Alpha is { } alpha)
         {
@@ -43,6 +44,8 @@ public sealed partial class GameState
         Take(LicensePersistence.MetaKey, json => LicensePersistence.Apply(this, json));
         Take(UsedMarketPersistence.MetaKey, json => UsedMarketPersistence.Apply(this, json));
         Take(CollaborationPersistence.MetaKey, json => CollaborationPersistence.Apply(this, json));
+        // Nach Kampagnen-Index und Uhr (SaveGames.Restore setzt sie vorher): der laufende Auftrag mit Frist und erfüllten Zielen.
+        Take(MissionPersistence.MetaKey, json => MissionPersistence.Apply(this, json));
         if (Alpha is { } alpha)
         {
             Take(SammlungDesk.MetaKey, alpha.Sammlung.Restore);
