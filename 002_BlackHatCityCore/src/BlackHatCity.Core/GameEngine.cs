@@ -57,6 +57,8 @@ public sealed partial class GameEngine
             "op" when sub == "upgrade" => Reply(tokens.ElementAtOrDefault(2)?.ToLowerInvariant() == "relay"
                 ? Alpha.Yard.Buy(player, "standard")
                 : Alpha.Workshop.UpgradeNext(player, (tokens.ElementAtOrDefault(2) ?? "").ToLowerInvariant())),
+            "op" => Op(player, tokens),
+            "mail" => Mail(player, tokens),
             "build" => Build(player, tokens),
             "theme" => Reply(Workbench.Wear(player, tokens.ElementAtOrDefault(1) ?? "")),
             "loan" => Loan(player, tokens.ElementAtOrDefault(1)),
@@ -112,6 +114,7 @@ public sealed partial class GameEngine
             Alpha.Risiko.Tick();
             Alpha.Reviere.Tick();
             Alpha.Rival.Tick();
+            Alpha.Operations.Tick();
             State.Board.Expire(world.Tick);
             ExpireJobs(world.Tick);
         }

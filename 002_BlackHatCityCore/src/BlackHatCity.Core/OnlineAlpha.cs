@@ -30,6 +30,7 @@ public sealed class OnlineAlpha
         Risiko = new RisikoDesk(state, Dirty);
         Reviere = new Reviere(state, Index, Forget, Dirty);
         Rival = new RivalOps(state, Index, Forget, Dirty);
+        Operations = new AlphaOperations(state, Yard, Index, Forget, Dirty);
     }
 
     /// <summary>Meldet jede Änderung eines Desks (für das Speichern).</summary>
@@ -44,9 +45,10 @@ public sealed class OnlineAlpha
     public HostYard Yard { get; }
     public SammlungDesk Sammlung { get; }
     public RisikoDesk Risiko { get; }
+    public AlphaOperations Operations { get; }
 
     public bool BusyWithOperation(string playerId) => OperationScope(playerId) is not null;
 
     /// <summary>Die Id der Operation, an der der Spieler gerade teilnimmt.</summary>
-    public string? OperationScope(string playerId) => null;
+    public string? OperationScope(string playerId) => Operations.Scope(playerId);
 }

@@ -29,7 +29,7 @@ public static class PlayerPersistence
         p.Laptop.DownloadSpeed, p.Laptop.UploadSpeed, p.QuickConnect, p.LogDeleterLevel,
         p.Rig is null ? null : new SavedRig(p.Rig.Installed.Values.Select(ToSavedPart).ToArray(), p.Rig.Stock.Select(ToSavedPart).ToArray()),
         p.Pickup.Select(ToSavedPart).ToArray(), p.ModuleSlots.ToArray(), p.CraftedModules.ToArray(), p.Cards.ToArray(), p.EquippedCard,
-        p.Cosmetics.ToArray(), p.WornCosmetic, new Dictionary<string, int>(p.Materials)), Json);
+        p.Cosmetics.ToArray(), p.WornCosmetic, new Dictionary<string, int>(p.Materials), Auftragspost.ToSave(p), p.Mailbox.Seq), Json);
 
     private static SavedPart ToSavedPart(PartItem i) => new(i.Id, i.Model, i.Slot.ToString(), i.Name, i.Value);
     private static PartItem? FromSavedPart(SavedPart s) => !Enum.TryParse<PartSlot>(s.Slot, out var slot) || string.IsNullOrWhiteSpace(s.Id) || s.Value <= 0
@@ -126,5 +126,6 @@ public static class PlayerPersistence
         p.WornCosmetic = d.WornCosmetic;
         p.Materials.Clear();
         foreach (var (id, count) in d.Materials ?? []) p.Materials[id] = count;
+        Auftragspost.Apply(p, d.Mail, d.MailSeq);
     }
 }

@@ -61,6 +61,7 @@ static GameStateDto WithPanels(GameState state,GameStateDto dto)
     var nodes=dto.Nodes.ToList();var edges=new List<EdgeDto>();
     alpha.Reviere.ProjectNodes(viewer,nodes,edges);
     alpha.Rival.ProjectNodes(viewer,nodes,edges);
+    alpha.Operations.ProjectNodes(viewer,nodes);
     var players=dto.Players.Select(view=>view.Id!=viewer?view:view with{
         Files=me.Inventory.Values.Select(ToFileDto).ToArray(),
         Rig=RigWorkshop.ToDto(me),
@@ -70,7 +71,7 @@ static GameStateDto WithPanels(GameState state,GameStateDto dto)
         Pickup=me.Pickup.Select(item=>new RigPartDto(item.Id,item.Slot.ToString(),item.Model,item.Name,item.Value,RigCatalog.Unit(item.Slot),false)).ToArray()}).ToArray();
     return dto with{
         Nodes=nodes.ToArray(),Players=players,Edges=edges,
-        Alpha=new AlphaViewDto(Auftragspost.Available(me,state).ToArray(),null,null,null,Messages:Auftragspost.Project(me,state,null)),
+        Alpha=alpha.Operations.View(me),
         Sammlung=alpha.Sammlung.View(viewer),
         Licenses=LicenseDesk.Project(state,viewer),
         UsedMarket=UsedExchange.Project(state,viewer),

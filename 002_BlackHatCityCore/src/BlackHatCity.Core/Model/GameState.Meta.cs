@@ -27,6 +27,7 @@ public sealed partial class GameState
             meta[Reviere.MetaKey] = alpha.Reviere.Serialize();
             meta[BilanzDesk.MetaKey] = alpha.Bilanz.Serialize();
             meta[RivalMetaKey] = alpha.Rival.Serialize();
+            meta[AlphaOperations.MetaKey] = alpha.Operations.Serialize();
         }
         return meta;
     }
@@ -53,6 +54,7 @@ public sealed partial class GameState
             Take(Reviere.MetaKey, alpha.Reviere.Restore);
             Take(BilanzDesk.MetaKey, alpha.Bilanz.Restore);
             Take(RivalMetaKey, alpha.Rival.Restore);
+            Take(AlphaOperations.MetaKey, alpha.Operations.Restore);
         }
         CrewPersistence.EnsureMigrated(this);
         UsedMarketPersistence.Reconcile(this);

@@ -21,7 +21,8 @@ public sealed record PlayerSave(
     int DownloadSpeed, int UploadSpeed, bool QuickConnect, int LogDeleterLevel,
     SavedRig? Rig = null, IReadOnlyList<SavedPart>? Pickup = null, IReadOnlyList<string>? ModuleSlots = null,
     IReadOnlyList<string>? CraftedModules = null, IReadOnlyList<string>? Cards = null, string? EquippedCard = null,
-    IReadOnlyList<string>? Cosmetics = null, string? WornCosmetic = null, Dictionary<string, int>? Materials = null);
+    IReadOnlyList<string>? Cosmetics = null, string? WornCosmetic = null, Dictionary<string, int>? Materials = null,
+    IReadOnlyList<SavedMessage>? Mail = null, int MailSeq = 0);
 
 /// <summary>Ein angenommener Job im Spieler-Blob.</summary>
 public sealed record SavedJob(
